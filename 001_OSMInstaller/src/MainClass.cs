@@ -165,7 +165,7 @@ namespace OSMInstaller
 								try
 								{
 									p = new Process();
-									p.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+									p.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 									p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									// The first run turns args[2] into args[3], the second into
 									// args[4]. Exit codes are not read. Only the existence of
@@ -189,7 +189,7 @@ namespace OSMInstaller
 								try
 								{
 									p = new Process();
-									p.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+									p.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 									p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									p.StartInfo.Arguments = "\"" + args[2] + "\" \"" + args[4] + "\"";
 									p.Start();
@@ -213,7 +213,7 @@ namespace OSMInstaller
 										// regsvr32 is taken from the system folder by full path.
 										// /s suppresses its message boxes, so a failed
 										// registration raises no error here.
-										p.StartInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
+										p.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.System), "regsvr32.exe");
 										p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 										p.StartInfo.Arguments = "/s \"" + args[3] + "\"";
 										p.Start();
@@ -239,7 +239,7 @@ namespace OSMInstaller
 									try
 									{
 										p = new Process();
-										p.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+										p.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 										p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 										// This decodes the crypt file into SecurityManager.dll in
 										// the same folder. It must run before the cache step,
@@ -440,7 +440,7 @@ namespace OSMInstaller
 										try
 										{
 											p = new Process();
-											p.StartInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
+											p.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.System), "regsvr32.exe");
 											p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 											p.StartInfo.Arguments = "/s /u \"" + args[2] + "\"";
 											p.Start();

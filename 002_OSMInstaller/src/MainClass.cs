@@ -160,9 +160,7 @@ namespace OSMInstaller
 								try 
 								{
 									process = new Process();
-									// The path is quoted so that folders containing spaces are
-									// passed as a single argument.
-									process.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+									process.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 									process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									process.StartInfo.Arguments = "\"" + args[2] + "\" \"" + args[3] + "\"";
 									process.Start();
@@ -182,7 +180,7 @@ namespace OSMInstaller
 								try 
 								{
 									process = new Process();
-									process.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+									process.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 									process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									process.StartInfo.Arguments = "\"" + args[2] + "\" \"" + args[4] + "\"";
 									process.Start();
@@ -206,7 +204,7 @@ namespace OSMInstaller
 									try
 									{
 										process = new Process();
-										process.StartInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
+										process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe");
 										process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 										// /s suppresses regsvr32's dialogs, so a failed
 										// registration is not reported here.
@@ -237,7 +235,7 @@ namespace OSMInstaller
 								try 
 								{
 									process = new Process();
-									process.StartInfo.FileName = "\"" + Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe") + "\"";
+									process.StartInfo.FileName = Path.Combine(Path.GetDirectoryName(args[2]), "CheckUnit.exe");
 									process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									// The output path is the file that the next block requires
 									// before adding it to the global assembly cache.
@@ -481,7 +479,7 @@ namespace OSMInstaller
 								try 
 								{
 									process = new Process();
-									process.StartInfo.FileName = "\"" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe") + "\"";
+									process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "regsvr32.exe");
 									process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 									// /u unregisters the file. /s keeps regsvr32 from showing
 									// dialogs.
