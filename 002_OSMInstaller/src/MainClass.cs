@@ -80,14 +80,14 @@ namespace OSMInstaller
                             finally
                             {
                                 if (regKey != null)
-                                    ((IDisposable)regKey).Dispose();
+                                    regKey.Dispose();
                             }
 
 							//create settings folders
 							settingsFolders = string.Empty;
 							settingsFolders = args[1];
 
-                            foreach (string str in settingsFolders.Split(new char[] { (char)',' }))
+                            foreach (string str in settingsFolders.Split(new char[] { ',' }))
 							{
 								settingsFolders = str;
 								// Empty entries, for example from a trailing comma, are skipped.
@@ -283,7 +283,7 @@ namespace OSMInstaller
 							finally
 							{
 								if (regKey1 != null)
-									((IDisposable)regKey1).Dispose();
+									regKey1.Dispose();
 							}
                             
 							if (blnHasSubKey)
@@ -301,7 +301,7 @@ namespace OSMInstaller
 								finally
 								{
 									if (regKey1 != null)
-										((IDisposable)regKey1).Dispose();
+										regKey1.Dispose();
 								}
 
 								if (blnHasSubKey)
@@ -323,7 +323,7 @@ namespace OSMInstaller
 									finally
 									{
 										if (regKey1 != null)
-											((IDisposable)regKey1).Dispose();
+											regKey1.Dispose();
 									}
 								}
 							}
@@ -340,7 +340,7 @@ namespace OSMInstaller
 							finally
 							{
 								if (regKey1 != null)
-									((IDisposable)regKey1).Dispose();
+									regKey1.Dispose();
 							}
 							if (blnHasSubKey)
 							{
@@ -355,7 +355,7 @@ namespace OSMInstaller
 								finally
 								{
 									if (regKey1 != null)
-										((IDisposable)regKey1).Dispose();
+										regKey1.Dispose();
 								}
 							
 								regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE\\Add-in Express\\InstalledProducts\\Outlook Security Manager\\ActiveX", false);
@@ -366,7 +366,7 @@ namespace OSMInstaller
 								finally
 								{
 									if (regKey1 != null)
-										((IDisposable)regKey1).Dispose();
+										regKey1.Dispose();
 								}
 
 								if (!blnVCL && !blnAX)
@@ -387,7 +387,7 @@ namespace OSMInstaller
 									finally
 									{
 										if (regKey1 != null)
-											((IDisposable)regKey1).Dispose();
+											regKey1.Dispose();
 									}
 								}
 							}
@@ -433,7 +433,7 @@ namespace OSMInstaller
 								finally
 								{
 									if (regKey != null)
-										((IDisposable)regKey).Dispose();
+										regKey.Dispose();
 								}
 							}
 							catch {}
@@ -452,7 +452,7 @@ namespace OSMInstaller
 									finally
 									{
 										if (regKey != null)
-											((IDisposable)regKey).Dispose();
+											regKey.Dispose();
 									}
 								}
 								catch {}
@@ -524,7 +524,7 @@ namespace OSMInstaller
 							settingsFolders = args[1];
 							// The separator is ';' here, while Install splits its folder list on
 							// ','.
-							foreach(string str in settingsFolders.Split(new char[]{(char)';'}))
+							foreach(string str in settingsFolders.Split(new char[]{';'}))
 							{
 								settingsFile = str;
                                 if (File.Exists(settingsFile))
@@ -549,7 +549,7 @@ namespace OSMInstaller
 									finally
 									{
 										if (regKey != null)
-											((IDisposable)regKey).Dispose();
+											regKey.Dispose();
 									}
 									if (blnHasSubKey)
 									{
@@ -568,7 +568,7 @@ namespace OSMInstaller
 										finally
 										{
 											if (regKey != null)
-												((IDisposable)regKey).Dispose();
+												regKey.Dispose();
 										}
 									}
 								
@@ -589,7 +589,7 @@ namespace OSMInstaller
 									finally
 									{
 										if (regKey != null)
-											((IDisposable)regKey).Dispose();
+											regKey.Dispose();
 									}
 									if (blnHasSubKey)
 									{
@@ -603,7 +603,7 @@ namespace OSMInstaller
 										finally
 										{
 											if (regKey != null)
-												((IDisposable)regKey).Dispose();
+												regKey.Dispose();
 										}
 									}
 								}
