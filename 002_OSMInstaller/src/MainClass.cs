@@ -335,7 +335,7 @@ namespace OSMInstaller
 							regKey1 = OBDELIXRegistry.CurrentUser.OpenKey("SOFTWARE\\PelriRia", false);
 							try
 							{
-								blnHasSubKey = !(regKey1.CurrentKey == null);
+								blnHasSubKey = (regKey1.CurrentKey != null);
 							}
 							finally
 							{
@@ -350,7 +350,7 @@ namespace OSMInstaller
 								regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE\\Add-in Express\\InstalledProducts\\Outlook Security Manager\\VCL", false);
 								try
 								{
-									blnVCL = !(regKey1.CurrentKey == null);
+									blnVCL = (regKey1.CurrentKey != null);
 								}
 								finally
 								{
@@ -361,7 +361,7 @@ namespace OSMInstaller
 								regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE\\Add-in Express\\InstalledProducts\\Outlook Security Manager\\ActiveX", false);
 								try
 								{
-									blnAX = !(regKey1.CurrentKey == null);
+									blnAX = (regKey1.CurrentKey != null);
 								}
 								finally
 								{
