@@ -84,19 +84,17 @@ namespace OSMInstaller
 							}
 
 							// if the folder does not exist create it 
-							string s = string.Empty;
 							// args[1] is a comma-separated list of directories. Empty entries, as
 							// in "a,,b", are skipped. A directory that still is not there after
 							// creation aborts the install.
-							foreach (string ss in args[1].Split(new char[] {','}))
+							foreach (string folder in args[1].Split(new char[] {','}))
 							{
-								s = ss;
-								if (s != string.Empty)
+								if (folder != string.Empty)
 								{
-									if (!Directory.Exists(s))
-										Directory.CreateDirectory(s);
-									if (!Directory.Exists(s))
-										throw new ApplicationException("Can't create the '" + s + "' directory.");
+									if (!Directory.Exists(folder))
+										Directory.CreateDirectory(folder);
+									if (!Directory.Exists(folder))
+										throw new ApplicationException("Can't create the '" + folder + "' directory.");
 								}
 							}
 
@@ -478,17 +476,15 @@ namespace OSMInstaller
 							}
 
 							// now let's delete the files from the install folder
-							string s = string.Empty;
 							// args[1] is a semicolon-separated file list, unlike the comma list on
 							// install. Missing files are skipped and failed deletes are ignored.
-							foreach (string ss in args[1].Split(new char[] {';'}))
+							foreach (string file in args[1].Split(new char[] {';'}))
 							{
-                                s = ss;
-								if (File.Exists(s)) 
+								if (File.Exists(file)) 
 								{
 									try
 									{
-										File.Delete(s);
+										File.Delete(file);
 									}
 									catch
 									{

@@ -54,8 +54,6 @@ namespace OSMInstaller
 		{ 
 			try
 			{
-				string settingsFile = string.Empty, settingsFolders = string.Empty, installFolder = string.Empty;
-
 				// args[0] selects the mode. Any other value matches no case and returns 0 without
 				// doing anything.
 				switch ( args[0] )
@@ -84,22 +82,18 @@ namespace OSMInstaller
                             }
 
 							//create settings folders
-							settingsFolders = string.Empty;
-							settingsFolders = args[1];
-
-                            foreach (string str in settingsFolders.Split(new char[] { ',' }))
+                            foreach (string settingsFolder in args[1].Split(new char[] { ',' }))
 							{
-								settingsFolders = str;
 								// Empty entries, for example from a trailing comma, are skipped.
-								if (settingsFolders != string.Empty)
+								if (settingsFolder != string.Empty)
 								{
-									if (!Directory.Exists(settingsFolders))
-										Directory.CreateDirectory(settingsFolders);
+									if (!Directory.Exists(settingsFolder))
+										Directory.CreateDirectory(settingsFolder);
 
 									// Checked again so that a folder that could not be created
 									// stops the install with a readable message.
-									if (!Directory.Exists(settingsFolders))
-										throw new ApplicationException("Can't create the '" + settingsFolders + "' directory.");
+									if (!Directory.Exists(settingsFolder))
+										throw new ApplicationException("Can't create the '" + settingsFolder + "' directory.");
 								}
 							}
 
@@ -520,13 +514,10 @@ namespace OSMInstaller
 							}
 
 							//delete settings files
-							settingsFile = string.Empty;
-							settingsFolders = args[1];
 							// The separator is ';' here, while Install splits its folder list on
 							// ','.
-							foreach(string str in settingsFolders.Split(new char[]{';'}))
+							foreach(string settingsFile in args[1].Split(new char[]{';'}))
 							{
-								settingsFile = str;
                                 if (File.Exists(settingsFile))
 									try { File.Delete(settingsFile); } catch {}
 							}
