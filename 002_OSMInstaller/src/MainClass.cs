@@ -257,10 +257,10 @@ namespace OSMInstaller
 							else
 								throw new ApplicationException("The SecurityManager.2005.dll file is not found.");
 							
-							// In this method blnHasSubKey means "nothing is left under the key, so
-							// the parent may go". Each level is removed only while the level below
+							// blnCanRemove turns false where something is left under a key, and its
+							// parent then stays. Each level is removed only while the level below
 							// it is empty.
-							bool blnHasSubKey = true;
+							bool blnCanRemove = true;
 							OBDELIXRegistry regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE\\Add-in Express\\InstalledProducts\\Outlook Security Manager", true);
 							try
 							{
@@ -271,7 +271,7 @@ namespace OSMInstaller
 									// entry survives.
 									regKey1.CurrentKey.DeleteSubKey(".NET", false);
 									if (regKey1.CurrentKey.SubKeyCount > 0)
-										blnHasSubKey = false;
+										blnCanRemove = false;
 								}
 							}
 							finally
@@ -280,7 +280,7 @@ namespace OSMInstaller
 									regKey1.Dispose();
 							}
                             
-							if (blnHasSubKey)
+							if (blnCanRemove)
 							{
 								regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE\\Add-in Express\\InstalledProducts", true);
 								try
@@ -289,7 +289,7 @@ namespace OSMInstaller
 									{
 										regKey1.CurrentKey.DeleteSubKey("Outlook Security Manager", false);
 										if (regKey1.CurrentKey.SubKeyCount > 0)
-											blnHasSubKey = false;
+											blnCanRemove = false;
 									}
 								}
 								finally
@@ -298,7 +298,7 @@ namespace OSMInstaller
 										regKey1.Dispose();
 								}
 
-								if (blnHasSubKey)
+								if (blnCanRemove)
 								{
 									regKey1 = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE", true);
 									try
@@ -323,20 +323,20 @@ namespace OSMInstaller
 							}
 
 							//check if PelriRia products remain
-							blnHasSubKey = true;
+							blnCanRemove = true;
 							// The per-user key is removed only when neither the VCL nor the
 							// ActiveX entry exists under HKLM.
 							regKey1 = OBDELIXRegistry.CurrentUser.OpenKey("SOFTWARE\\PelriRia", false);
 							try
 							{
-								blnHasSubKey = (regKey1.CurrentKey != null);
+								blnCanRemove = (regKey1.CurrentKey != null);
 							}
 							finally
 							{
 								if (regKey1 != null)
 									regKey1.Dispose();
 							}
-							if (blnHasSubKey)
+							if (blnCanRemove)
 							{
 								bool blnVCL = false;
 								bool blnAX = false;
@@ -406,13 +406,13 @@ namespace OSMInstaller
 						try
 						{
 							Process process = null;
-							bool blnHasSubKey = true;
+							bool blnCanRemove = true;
 							bool blnOtherVersion = false;
 
 							try
 							{
 								// If other subkeys remain here after ".NET" is removed, another
-								// edition still uses the shared DLL. blnHasSubKey then becomes
+								// edition still uses the shared DLL. blnCanRemove then becomes
 								// false, and unregistration and the key cleanup below are skipped.
 								OBDELIXRegistry regKey = OBDELIXRegistry.LocalMachine.OpenKey(@"SOFTWARE\Add-in Express\InstalledProducts\Outlook Security Manager 2009\", true);
 								try
@@ -421,7 +421,7 @@ namespace OSMInstaller
 									{
 										regKey.CurrentKey.DeleteSubKey(".NET", false);
 										if (regKey.CurrentKey.SubKeyCount > 0)
-											blnHasSubKey = false;
+											blnCanRemove = false;
 									}
 								}
 								finally
@@ -432,7 +432,7 @@ namespace OSMInstaller
 							}
 							catch {}
 
-							if (blnHasSubKey)
+							if (blnCanRemove)
 							{
 								try 
 								{
@@ -452,7 +452,7 @@ namespace OSMInstaller
 								catch {}
 							}
 
-							if (blnHasSubKey && !blnOtherVersion && File.Exists(args[2]))
+							if (blnCanRemove && !blnOtherVersion && File.Exists(args[2]))
 							{
 								try 
 								{
@@ -522,7 +522,7 @@ namespace OSMInstaller
 									try { File.Delete(settingsFile); } catch {}
 							}
 
-							if (blnHasSubKey)
+							if (blnCanRemove)
 							{
 								//remove the registry key "HKLM\SOFTWARE\Add-in Express\InstalledProducts\Outlook Security Manager 2009"
 								try 
@@ -534,7 +534,7 @@ namespace OSMInstaller
 										{
 											regKey.CurrentKey.DeleteSubKey("Outlook Security Manager 2009", false);
 											if (regKey.CurrentKey.SubKeyCount > 0)
-												blnHasSubKey = false;
+												blnCanRemove = false;
 										}
 									}
 									finally
@@ -542,7 +542,7 @@ namespace OSMInstaller
 										if (regKey != null)
 											regKey.Dispose();
 									}
-									if (blnHasSubKey)
+									if (blnCanRemove)
 									{
 										regKey = OBDELIXRegistry.LocalMachine.OpenKey("SOFTWARE", true);
 										try
@@ -564,7 +564,7 @@ namespace OSMInstaller
 									}
 								
 									//remove the registry key "HKCU\SOFTWARE\Add-in Express\Outlook Security Manager 2009"
-									blnHasSubKey = true;
+									blnCanRemove = true;
 									// Reset here because the value so far describes the HKLM keys,
 									// not the HKCU key checked next.
 									regKey = OBDELIXRegistry.CurrentUser.OpenKey("SOFTWARE\\Add-in Express", true);
@@ -574,7 +574,7 @@ namespace OSMInstaller
 										{
 											regKey.CurrentKey.DeleteSubKey("Outlook Security Manager 2009", false);
 											if (regKey.CurrentKey.SubKeyCount > 0)
-												blnHasSubKey = false;
+												blnCanRemove = false;
 										}
 									}
 									finally
@@ -582,7 +582,7 @@ namespace OSMInstaller
 										if (regKey != null)
 											regKey.Dispose();
 									}
-									if (blnHasSubKey)
+									if (blnCanRemove)
 									{
 										//remove the registry key "HKCU\SOFTWARE\Add-in Express"
 										regKey = OBDELIXRegistry.CurrentUser.OpenKey("SOFTWARE", true);
