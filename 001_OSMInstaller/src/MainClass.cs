@@ -324,20 +324,20 @@ namespace OSMInstaller
 								// let's remove the key.
 								if (doIt)
 								{
-									bool tmp1 = false;
-									bool tmp2 = false;
+									bool vclInstalled = false;
+									bool activeXInstalled = false;
 									using (OBDELIXRegistry installKey = OBDELIXRegistry.LocalMachine.OpenKey(@"SOFTWARE\ObroVik\InstalledProducts\Outlook Security Manager\VCL", false))
 									{
-										tmp1 = (installKey.CurrentKey != null);
+										vclInstalled = (installKey.CurrentKey != null);
 									}
 									using (OBDELIXRegistry installKey = OBDELIXRegistry.LocalMachine.OpenKey(@"SOFTWARE\ObroVik\InstalledProducts\Outlook Security Manager\ActiveX", false))
 									{
-										tmp2 = (installKey.CurrentKey != null);
+										activeXInstalled = (installKey.CurrentKey != null);
 									}
 
 									// HKCU PelriRia is removed only when neither the VCL nor the
 									// ActiveX wrapper is registered in HKLM.
-									if (!tmp1 && !tmp2)
+									if (!vclInstalled && !activeXInstalled)
 									{
 										using (OBDELIXRegistry installKey = OBDELIXRegistry.CurrentUser.OpenKey(@"SOFTWARE", true))
 										{
